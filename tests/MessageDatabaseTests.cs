@@ -66,6 +66,7 @@ namespace Korero.Tests
 
 			Assert.Equal(new[] { "hello", "hi" }, messages.Select(m => m.Message));
 			Assert.Equal("Bob", messages[1].FirstName);
+			Assert.All(messages, m => Assert.Equal(group, m.Group));
 			Assert.Equal(0, Assert.Single(await database.LoadGroupConversations(), c => c.Group == group).Seen);
 		}
 

@@ -292,8 +292,7 @@ namespace Korero.Database
 					DateTimeStyles.None,
 					out DateTime parsedTime))
 				{
-					// The group name isn't passed on to the loaded messages.
-					var databaseMessage = new DatabaseMessageGroup(firstName, lastName, message, parsedTime);
+					var databaseMessage = new DatabaseMessageGroup(firstName, lastName, message, parsedTime) { Group = group };
 					messages.Add(databaseMessage);
 				}
 			}
