@@ -59,35 +59,28 @@ namespace Korero.Tests
     public sealed class NotificationManagerTests : IClassFixture<UiThread>, IDisposable
     {
         private readonly UiThread _ui;
-        private readonly TaskScheduler _uiScheduler;
 
         public NotificationManagerTests(UiThread ui)
         {
             _ui = ui;
-            _uiScheduler = ui.Scheduler;
         }
 
         public void Dispose()
         {
-            Popups().ForEach(popup => OnUiThread(() => { popup.Close(); return 0; }));
-        }
-
-        private T OnUiThread<T>(Func<T> func)
-        {
-            return _ui.Run(func);
+            Popups().ForEach(popup => _ui.Run(() => { popup.Close(); return 0; }));
         }
 
         private List<NotificationForm> Popups()
         {
-            return OnUiThread(() => Application.OpenForms.OfType<NotificationForm>().OrderBy(popup => popup.Index).ToList());
+            return _ui.Run(() => Application.OpenForms.OfType<NotificationForm>().OrderBy(popup => popup.Index).ToList());
         }
 
         [Fact]
         public void PopupsStackUpwardFromTheBottomRightAndTheOneTooManyIsDropped()
         {
-            var manager = OnUiThread(() => new NotificationManager(_uiScheduler));
-            var area = OnUiThread(() => Screen.GetWorkingArea(Point.Empty));
-            var slots = OnUiThread(() => area.Bottom / new NotificationForm().Height);
+            var manager = _ui.Run(() => new NotificationManager(_ui.Scheduler));
+            var area = _ui.Run(() => Screen.GetWorkingArea(Point.Empty));
+            var slots = _ui.Run(() => area.Bottom / new NotificationForm().Height);
 
             for (var i = 0; i <= slots; i++)
             {
@@ -98,13 +91,13 @@ namespace Korero.Tests
             Assert.Equal(Enumerable.Range(0, slots), popups.Select(popup => popup.Index));
             Assert.All(popups, popup => Assert.Equal(
                 new Point(area.Right - popup.Width, area.Bottom - (popup.Index + 1) * popup.Height),
-                OnUiThread(() => popup.Location)));
+                _ui.Run(() => popup.Location)));
         }
 
         [Fact]
         public void APopupClosesAfterItsTimeoutAndItsSlotIsTakenAgain()
         {
-            var manager = OnUiThread(() => new NotificationManager(_uiScheduler));
+            var manager = _ui.Run(() => new NotificationManager(_ui.Scheduler));
             manager.ShowNotification("Stays", "Message", 60000);
             manager.ShowNotification("Goes", "Message", null, 200);
             Assert.Equal(2, Popups().Count);
@@ -122,12 +115,12 @@ namespace Korero.Tests
         [Fact]
         public void AClickRunsTheActionAndClosesThePopup()
         {
-            var manager = OnUiThread(() => new NotificationManager(_uiScheduler));
+            var manager = _ui.Run(() => new NotificationManager(_ui.Scheduler));
             var clicked = false;
             manager.ShowNotification("Title", "Message", null, 60000, () => clicked = true);
             var popup = Assert.Single(Popups());
 
-            OnUiThread(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { EventArgs.Empty }));
+            _ui.Run(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { EventArgs.Empty }));
 
             Assert.True(clicked);
             Assert.Empty(Popups());
