@@ -2,6 +2,7 @@ using Korero.Chat;
 using Korero.Database;
 
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,7 +33,12 @@ namespace Korero.Tests
 		{
 			await database.SaveMessage(new DatabaseMessage("Ann", lastName, "one", NextTime()));
 			var second = NextTime();
-			await database.SaveMessage(new DatabaseMessage("Ann", lastName, "two", second));
+			// Saved under a culture with another calendar, as a Thai user's client would.
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+			var saving = database.SaveMessage(new DatabaseMessage("Ann", lastName, "two", second));
+			CultureInfo.CurrentCulture = culture;
+			await saving;
 			await database.SaveMessage(new DatabaseMessage("Ann", lastName, "three", NextTime()));
 			await database.SaveMessage(new DatabaseMessage("Bob", lastName, "other avatar", NextTime()));
 

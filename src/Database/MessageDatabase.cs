@@ -96,7 +96,7 @@ namespace Korero.Database
 				["firstName"] = databaseMessage.FirstName,
 				["lastName"] = databaseMessage.LastName,
 				["message"] = databaseMessage.Message,
-				["time"] = databaseMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"),
+				["time"] = databaseMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
 			};
 
 			await Execute(SaveSelfMessageSql, parameters);
@@ -109,7 +109,7 @@ namespace Korero.Database
 				["firstName"] = databaseMessage.FirstName,
 				["lastName"] = databaseMessage.LastName,
 				["message"] = databaseMessage.Message,
-				["time"] = databaseMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"),
+				["time"] = databaseMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
 			};
 
 			await Execute(SaveMessageSql, parameters);
@@ -123,7 +123,7 @@ namespace Korero.Database
 				["lastName"] = databaseGroupMessage.LastName,
 				["message"] = databaseGroupMessage.Message,
 				["group"] = databaseGroupMessage.Group,
-				["time"] = databaseGroupMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ"),
+				["time"] = databaseGroupMessage.Time.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture),
 			};
 
 			await Execute(SaveMessageGroupSql, parameters);
