@@ -113,6 +113,20 @@ namespace Korero.Tests
         }
 
         [Fact]
+        public void APopupFromBeforeADisplayChangeFreesNoSlotOfTheNewStack()
+        {
+            var manager = _ui.Run(() => new NotificationManager(_ui.Scheduler));
+            manager.ShowNotification("Before", "Message", 60000);
+            var before = Assert.Single(Popups());
+            _ui.Run(() => { manager.UpdateScreenResolution(); return 0; });
+            manager.ShowNotification("After", "Message", 60000);
+            _ui.Run(() => { before.Close(); return 0; });
+            manager.ShowNotification("Next", "Message", 60000);
+
+            Assert.Equal(new[] { 0, 1 }, Popups().Select(popup => popup.Index));
+        }
+
+        [Fact]
         public void AClickRunsTheActionAndClosesThePopup()
         {
             var manager = _ui.Run(() => new NotificationManager(_ui.Scheduler));

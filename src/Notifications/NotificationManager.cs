@@ -74,15 +74,16 @@ namespace Korero.Notifications
         {
             var frm = (NotificationForm)sender;
             frm.Closing -= NotificationForm_Closing;
-            // Frees this form's slot so the next popup can reuse it. This relies on Index still
-            // being in range of the current list.
-            _notificationList[frm.Index] = null;
+            // Frees this form's slot so the next popup can reuse it, unless the list was rebuilt
+            // since and the slot is gone or belongs to another popup.
+            if (frm.Index < _notificationList.Count && _notificationList[frm.Index] == frm)
+                _notificationList[frm.Index] = null;
         }
 
         public void UpdateScreenResolution()
         {
             // A fresh list is built, so slots held by open popups are forgotten, and a later
-            // Closing from one of them indexes this new list.
+            // Closing from one of them leaves this new list alone.
             _notificationList = new List<NotificationForm>();
             _screenWorkingArea = Screen.GetWorkingArea(new Point(0, 0));
             using (var tmpForm1 = new NotificationForm())
