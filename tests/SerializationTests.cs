@@ -16,6 +16,7 @@ namespace Korero.Tests
 			var csv = new CSV("a,\"b,c\",\"say \"\"hi\"\"\",");
 
 			Assert.Equal(new[] { "a", "b,c", "say \"hi\"", "" }, csv.ToArray());
+			Assert.Equal(new[] { "", "\"" }, new CSV("\"\",\"\"\"\"").ToArray());
 		}
 
 		[Fact]
@@ -24,6 +25,8 @@ namespace Korero.Tests
 			string text = new CSV(new[] { "a", "b c", "x\"y", null });
 
 			Assert.Equal("a,\"b c\",\"x\"\"y\",", text);
+			Assert.Equal(new[] { "a,b" }, new CSV(new[] { "a,b" }).ToArray());
+			Assert.Equal(new[] { "" }, new CSV(new string[] { null }).ToArray());
 		}
 
 		[Fact]

@@ -97,10 +97,10 @@ namespace Korero.Serialization
         protected static string ToStringCSV(IEnumerable<string> csv)
         {
             var ienumerable = csv.ToList();
-            // A single element is returned as it stands, without quoting.
-            if (ienumerable.Count == 1)
+            // A single empty element is written as "" so that it still reads back as one field.
+            if (ienumerable.Count == 1 && string.IsNullOrEmpty(ienumerable.Single()))
             {
-                return ienumerable.Single();
+                return "\"\"";
             }
 
             // Null becomes an empty field, and inner quotes are doubled before wrapping, e.g. a"b
@@ -111,7 +111,8 @@ namespace Korero.Serialization
         }
 
         /// <summary>
-        /// Quote characters are never copied into a field, except one for each doubled pair.
+        /// Quote characters are never copied into a field, except one for each doubled pair inside
+        /// quotes.
         /// Outside quotes, n commas give n+1 fields, e.g. "a,b," gives a, b and an empty field.
         /// </summary>
         protected static IEnumerable<string> FromStringCSV(string csv)
@@ -129,8 +130,8 @@ namespace Korero.Serialization
                 switch (csv[i])
                 {
                     case '"':
-                        // if current char is self-escaping (double-"), just append single value and skip next one
-                        if (i + 1 < csv.Length && csv[i].Equals(csv[i + 1]))
+                        // inside a quoted field, a doubled quote is an escaped one: append it once and skip the next
+                        if (infield.Any() && i + 1 < csv.Length && csv[i].Equals(csv[i + 1]))
                         {
                             output.Append(csv[i]);
                             i = i + 1;

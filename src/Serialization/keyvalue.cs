@@ -26,9 +26,9 @@ namespace Korero.Serialization
         /// Drops every existing entry for the key and any malformed segment, then appends key=value
         /// last.
         /// </summary>
-        public static string Set(string key, string value, string data) => string.Join("&", string.Join("&",
-                data.Split('&').Select(o => o.Split('=')).Where(o => o.Length.Equals(2) && o[0] != key).Select(o => o[0] + "=" + o[1])),
-            key + "=" + value);
+        public static string Set(string key, string value, string data) => string.Join("&",
+                data.Split('&').Select(o => o.Split('=')).Where(o => o.Length.Equals(2) && o[0] != key).Select(o => o[0] + "=" + o[1])
+                    .Concat(new[] { key + "=" + value }));
 
         public static string Delete(string key, string data) => string.Join("&",
             data.Split('&').Select(o => o.Split('=')).Where(o => o.Length.Equals(2) && o[0] != key).Select(o => o[0] + "=" + o[1]));
