@@ -86,12 +86,12 @@ namespace Korero.Notifications
             // Closing from one of them leaves this new list alone.
             _notificationList = new List<NotificationForm>();
             _screenWorkingArea = Screen.GetWorkingArea(new Point(0, 0));
-            using (var tmpForm1 = new NotificationForm())
+            using (var sizingForm = new NotificationForm())
             {
                 // Number of whole popup heights that fit above the working area's bottom edge; for
                 // example, a bottom of 1040 with a 100-pixel form gives 10 slots. Any remainder is
                 // dropped.
-                var maxNotifications = _screenWorkingArea.Bottom / tmpForm1.Height;
+                var maxNotifications = _screenWorkingArea.Bottom / sizingForm.Height;
                 foreach (var ctr in Enumerable.Range(0, maxNotifications))
                 {
                     _notificationList.Add(null);

@@ -96,16 +96,16 @@ namespace Korero.Serialization
         static readonly char[] CsvEscapeCharacters = { '\"', ' ', ',', '\r', '\n' };
         protected static string ToStringCSV(IEnumerable<string> csv)
         {
-            var ienumerable = csv.ToList();
+            var fields = csv.ToList();
             // A single empty element is written as "" so that it still reads back as one field.
-            if (ienumerable.Count == 1 && string.IsNullOrEmpty(ienumerable.Single()))
+            if (fields.Count == 1 && string.IsNullOrEmpty(fields.Single()))
             {
                 return "\"\"";
             }
 
             // Null becomes an empty field, and inner quotes are doubled before wrapping, e.g. a"b
             // becomes "a""b".
-            return string.Join(",", ienumerable
+            return string.Join(",", fields
                 .Select(o => string.IsNullOrEmpty(o) ? string.Empty : o.Replace("\"", "\"\""))
                 .Select(o => o.IndexOfAny(CsvEscapeCharacters) == -1 ? o : "\"" + o + "\""));
         }

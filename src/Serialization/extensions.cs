@@ -11,9 +11,9 @@ namespace Korero.Serialization
         /// </summary>
         public static IEnumerable<KeyValuePair<string, string>> ToKeyValue(this CSV csv)
         {
-            foreach (var more in csv.Select((o, p) => new { o, p }).GroupBy(q => q.p / 2, q => q.o))
+            foreach (var pairGroup in csv.Select((o, p) => new { o, p }).GroupBy(q => q.p / 2, q => q.o))
             {
-                var pair = more.ToArray();
+                var pair = pairGroup.ToArray();
                 if (pair.Length != 2) break;
                 var key = pair[0];
                 if (string.IsNullOrEmpty(key)) continue;
